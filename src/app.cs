@@ -246,7 +246,7 @@ sealed class BundleSplashForm : Form {
             Thread visual = new Thread(delegate() {
                 try {
                     splash = new BundleSplashForm(culture);
-                    splash.Shown += delegate { ready.Set(); };
+                    splash.Shown += delegate { try { ready.Set(); } catch (ObjectDisposedException) {} };
                     Application.Run(splash);
                 }
                 catch (Exception error) { BundleDiagnostics.Write(error.ToString()); }
