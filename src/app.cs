@@ -15,7 +15,6 @@ static class BundleLauncher {
     [STAThread]
     static int Main(string[] args) {
         try {
-            string exe = typeof(BundleLauncher).Assembly.Location;
             using (BundlePackage package = new BundlePackage())
                 return package.RunExtracted(args);
         }
