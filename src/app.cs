@@ -242,7 +242,7 @@ sealed class BundleSplashForm : Form {
         System.Globalization.CultureInfo culture = ReadLanguage(languageFile);
         BundleSplashForm splash = null;
         using (ManualResetEvent ready = new ManualResetEvent(false)) {
-            Thread visual = new Thread(delegate() {
+            Thread thread = new Thread(delegate() {
                 try {
                     splash = new BundleSplashForm(culture);
                     splash.Shown += delegate { try { ready.Set(); } catch (ObjectDisposedException) {} };
@@ -252,9 +252,9 @@ sealed class BundleSplashForm : Form {
                 finally { try { ready.Set(); } catch (ObjectDisposedException) {} }
             });
             // A background thread, so a splash that is still open cannot keep the process alive.
-            visual.IsBackground = true;
-            visual.SetApartmentState(ApartmentState.STA);
-            visual.Start();
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
             // Returns after 5 s even if the form has not been shown. The result may then be null
             // or not yet have a handle, which Finish tolerates.
             ready.WaitOne(5000);
